@@ -1207,7 +1207,7 @@ public class MainForm : Form
             // 17890.
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
             {
-                FileName = "http://127.0.0.1:17890/receipt/preview/html",
+                FileName = "http://127.0.0.1:17890/print/receipt/preview",
                 UseShellExecute = true
             });
         }
@@ -1280,7 +1280,7 @@ public class MainForm : Form
     {
         try
         {
-            var res = await httpClient.GetAsync("https://updates.example/downloads/version.json");
+            var res = await httpClient.GetAsync(System.Configuration.ConfigurationManager.AppSettings["UpdateServerBaseUrl"] + "/version.json");
             // Only a manual check reports failures. The startup check stays silent unless a newer
             // version exists.
             if (!res.IsSuccessStatusCode) { if (manual) this.Invoke(() => MessageBox.Show("Unable to reach CYLATOR update server.", "Update Check", MessageBoxButtons.OK, MessageBoxIcon.Warning)); return; }
@@ -1302,7 +1302,7 @@ public class MainForm : Form
                                             $"Would you like to open the Downloads page now to upgrade?",
                                             "New Version Available", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
                         {
-                            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://updates.example/downloads.html") { UseShellExecute = true });
+                            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(System.Configuration.ConfigurationManager.AppSettings["UpdateServerBaseUrl"] + ".html") { UseShellExecute = true });
                         }
                     });
                 }

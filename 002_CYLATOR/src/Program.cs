@@ -148,6 +148,7 @@ app.MapPost("/print/receipt", (
             });
         }
 
+        receipt.ApplyLayoutSettings(configuration);
         var driverMode = configuration["Printing:DriverMode"] ?? "Auto";
         var layoutMode = configuration["Printing:LayoutMode"] ?? "Auto";
         // These defaults match GetPrintingConfig's 48 and 576.
@@ -217,6 +218,7 @@ app.MapPost("/print/test", async (
 
         var printingConfig = GetPrintingConfig(configuration);
         var receipt = BuildSampleReceipt(requestReceipt);
+        receipt.ApplyLayoutSettings(configuration);
         var driverMode = configuration["Printing:DriverMode"] ?? "Auto";
         var layoutMode = configuration["Printing:LayoutMode"] ?? "Auto";
         var resolvedDriverMode = UniversalPrinter.ResolveDriverMode(printerName, driverMode);

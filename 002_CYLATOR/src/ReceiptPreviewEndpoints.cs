@@ -53,6 +53,7 @@ public static class ReceiptPreviewEndpoints
 
         try
         {
+            receipt.ApplyLayoutSettings(context.RequestServices.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>());
             var builder = new EscPosReceiptBuilder(logger);
             var html = builder.BuildPreview(receipt);
             return Results.Content(html, "text/html", Encoding.UTF8);

@@ -125,6 +125,7 @@ public static class WhatsAppEndpoints
             try
             {
                 // 1. Generate Preview HTML
+                request.Receipt.ApplyLayoutSettings(config);
                 var builder = new EscPosReceiptBuilder(logger);
                 var html = builder.BuildPreview(request.Receipt);
                 // The bill number is trimmed for the file name, so " DEMO-1001 " gives

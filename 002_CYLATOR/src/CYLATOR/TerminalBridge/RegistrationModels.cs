@@ -147,3 +147,69 @@ public sealed class TerminalRenameRequest
     [JsonPropertyName("signature")]
     public string Signature { get; set; } = string.Empty;
 }
+
+public sealed class TerminalStatusResponse
+{
+    [JsonPropertyName("success")]
+    public bool Success { get; set; }
+
+    [JsonPropertyName("registered")]
+    public bool Registered { get; set; }
+
+    [JsonPropertyName("message")]
+    public string Message { get; set; } = string.Empty;
+
+    [JsonPropertyName("branchLocationRecID")]
+    public int BranchLocationRecID { get; set; }
+
+    [JsonPropertyName("terminalUID")]
+    public string TerminalUID { get; set; } = string.Empty;
+
+    [JsonPropertyName("terminalCode")]
+    public string TerminalCode { get; set; } = string.Empty;
+
+    [JsonPropertyName("terminalName")]
+    public string TerminalName { get; set; } = string.Empty;
+
+    [JsonPropertyName("publicKey")]
+    public string PublicKey { get; set; } = string.Empty;
+
+    [JsonPropertyName("registeredAtUtc")]
+    public string RegisteredAtUtc { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// The caller's challenge, which the terminal signs with its own key.
+/// </summary>
+public sealed class TerminalProofRequest
+{
+    [JsonPropertyName("challenge")]
+    public string Challenge { get; set; } = string.Empty;
+}
+
+public sealed class TerminalProofResponse
+{
+    [JsonPropertyName("success")]
+    public bool Success { get; set; }
+
+    [JsonPropertyName("branchLocationRecID")]
+    public int BranchLocationRecID { get; set; }
+
+    [JsonPropertyName("terminalUID")]
+    public string TerminalUID { get; set; } = string.Empty;
+
+    [JsonPropertyName("terminalCode")]
+    public string TerminalCode { get; set; } = string.Empty;
+
+    [JsonPropertyName("challenge")]
+    public string Challenge { get; set; } = string.Empty;
+
+    [JsonPropertyName("signature")]
+    public string Signature { get; set; } = string.Empty;
+}
+
+public sealed class TerminalResetRequest
+{
+    [JsonPropertyName("registrationKey")]
+    public string? RegistrationKey { get; set; }
+}
