@@ -37,7 +37,9 @@ case "${1:-}" in
         (cd stubs/update-server && exec python3 -m http.server 8765 --bind 127.0.0.1 > /dev/null 2>&1) &
         trap 'kill $! 2> /dev/null' EXIT
         sed -i 's#https://updates.example/downloads#http://127.0.0.1:8765/downloads#' "$install_dir/CYLATOR.TerminalBridge.Manager.exe.config"
-        # What the installer does on Windows: register both services and start them.
+        # What the installer does on Windows: make the shared data folder (the bridge watches it for
+        # the settings the Manager saves), register both services and start them.
+        mkdir -p "/usr/share/CYLATOR Terminal Bridge"
         for service in "CYLATOR Terminal Bridge=CYLATOR.TerminalBridge.exe" "CYLATOR WhatsApp Service=CYLATOR.WhatsAppService.exe"; do
             name=${service%%=*}
             sc.exe query "$name" > /dev/null || sc.exe create "$name" binPath= "$install_dir/${service#*=}" start= auto
