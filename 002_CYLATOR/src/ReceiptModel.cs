@@ -51,6 +51,7 @@ public class ReceiptModel
     /// </summary>
     public void ApplyLayoutSettings(IConfiguration configuration)
     {
+        Layout ??= new();
         ShowBranchName = configuration.GetValue("Layout:ShowBranchName", ShowBranchName);
         ShowBranchAddress = configuration.GetValue("Layout:ShowBranchAddress", ShowBranchAddress);
         ShowBranchPhone = configuration.GetValue("Layout:ShowBranchPhone", ShowBranchPhone);

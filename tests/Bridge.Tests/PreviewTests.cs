@@ -46,6 +46,9 @@ public class PreviewTests
         Assert.Contains("Item discounts:", html);
         Assert.DoesNotContain("Discount:", html);
 
+        var noLayout = new StringContent("""{"billNumber":"N-1","layout":null,"items":[{"name":"Tea","qty":1,"unitPrice":100,"lineNetAmount":100}],"netAmount":100}""", System.Text.Encoding.UTF8, "application/json");
+        Assert.Contains("Tea", await (await client.PostAsync("/print/receipt/preview", noLayout)).Content.ReadAsStringAsync());
+
         var broken = new { items = new object?[] { null }, payments = Array.Empty<object>() };
         Assert.Equal(HttpStatusCode.InternalServerError, (await client.PostAsJsonAsync("/print/receipt/preview", broken)).StatusCode);
     }

@@ -18,14 +18,15 @@ function log(message) {
   console.log(`[${new Date().toISOString()}] ${message}`);
 }
 
-// Debian's chromium (or any Chrome) from the environment; puppeteer-core downloads no browser.
+// Debian's chromium (or any Chrome) from the environment, else the installed Chrome on Windows;
+// puppeteer-core downloads no browser.
 function browserOptions() {
   const executablePath = process.env.PUPPETEER_EXECUTABLE_PATH || process.env.CHROME_PATH
     || (process.platform === 'win32' ? undefined : '/usr/bin/chromium');
   const args = ['--disable-gpu', '--disable-background-networking', '--disable-component-update',
     '--disable-sync', '--no-first-run'];
   if (process.getuid && process.getuid() === 0) args.push('--no-sandbox');
-  return { executablePath, headless: true, args };
+  return { executablePath, channel: executablePath ? undefined : 'chrome', headless: true, args };
 }
 
 function startClient() {
