@@ -72,17 +72,12 @@ function startClient() {
   });
 }
 
-async function restartClient() {
+// Ends the current session with 'destroy' (restart, keeping the saved session) or 'logout'
+// (forgetting it), then starts a new client.
+async function replaceClient(end) {
   const old = client;
   client = null;
-  if (old) await old.destroy().catch((err) => log(`Destroy failed: ${err.message}`));
-  startClient();
-}
-
-async function logoutClient() {
-  const old = client;
-  client = null;
-  if (old) await old.logout().catch((err) => log(`Logout failed: ${err.message}`));
+  if (old) await old[end]().catch((err) => log(`Session ${end} failed: ${err.message}`));
   startClient();
 }
 
@@ -127,8 +122,8 @@ const routes = {
   'GET /health': async () => [200, { status: 'ok', service: 'cylator-whatsapp', uptime: process.uptime() }],
   'GET /api/status': async () => [200, { status: state.status, isReady: state.status === 'READY', user: state.user }],
   'GET /api/qr': async () => [200, { status: state.status, qrDataUrl: state.qrDataUrl }],
-  'POST /api/session/restart': async () => { await restartClient(); return [200, { success: true, status: state.status }]; },
-  'POST /api/session/logout': async () => { await logoutClient(); return [200, { success: true, status: state.status }]; },
+  'POST /api/session/restart': async () => { await replaceClient('destroy'); return [200, { success: true, status: state.status }]; },
+  'POST /api/session/logout': async () => { await replaceClient('logout'); return [200, { success: true, status: state.status }]; },
   'POST /api/messages/send-receipt': sendReceipt,
 };
 
