@@ -11,7 +11,6 @@ namespace CYLATOR.TerminalBridge.Manager;
 public class ConfigManager
 {
     private const string SettingsFileName = "appsettings.terminal.json";
-    private static readonly string[] LayoutBoolKeys = { "ShowLogo", "ShowBranchName", "ShowBranchAddress", "ShowBranchPhone", "ShowBarcode", "ShowSalesman", "ShowCashier", "ShowLineNumbers", "ShowWalkInCustomer", "CompactLineSpacing" };
     // The bridge's JSON configuration accepts comments and trailing commas, so the Manager does too.
     private static readonly JsonDocumentOptions ReadOptions = new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
 
@@ -102,8 +101,16 @@ public class ConfigManager
         printing["LineSpacingDots"] = settings.LineSpacingDots;
 
         JsonObject layout = Section(root, "Layout");
-        bool[] flags = { settings.ShowLogo, settings.ShowBranchName, settings.ShowBranchAddress, settings.ShowBranchPhone, settings.ShowBarcode, settings.ShowSalesman, settings.ShowCashier, settings.ShowLineNumbers, settings.ShowWalkInCustomer, settings.CompactLineSpacing };
-        for (int i = 0; i < LayoutBoolKeys.Length; i++) layout[LayoutBoolKeys[i]] = flags[i];
+        layout["ShowLogo"] = settings.ShowLogo;
+        layout["ShowBranchName"] = settings.ShowBranchName;
+        layout["ShowBranchAddress"] = settings.ShowBranchAddress;
+        layout["ShowBranchPhone"] = settings.ShowBranchPhone;
+        layout["ShowBarcode"] = settings.ShowBarcode;
+        layout["ShowSalesman"] = settings.ShowSalesman;
+        layout["ShowCashier"] = settings.ShowCashier;
+        layout["ShowLineNumbers"] = settings.ShowLineNumbers;
+        layout["ShowWalkInCustomer"] = settings.ShowWalkInCustomer;
+        layout["CompactLineSpacing"] = settings.CompactLineSpacing;
         layout["DiscountDisplay"] = settings.DiscountDisplay;
         layout["FooterText"] = settings.FooterText;
 
