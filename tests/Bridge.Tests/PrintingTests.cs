@@ -79,7 +79,8 @@ public class PrintingTests
         string job = await Print(Thermal, ("Layout:ShowCashier", "false"), ("Layout:ShowLineNumbers", "true"), ("Layout:CompactLineSpacing", "true"), ("Layout:FooterText", "Come again"));
         Assert.DoesNotContain("Cashier:", job);
         Assert.Matches(@"2 +2 +275\.00 +550\.00\n", job);
-        Assert.Contains("\x1b\x33\x1a", job);
+        Assert.Contains("\x1b\x33\x1a", job, StringComparison.Ordinal);
+        Assert.DoesNotContain("\x1b\x33\x1e", job, StringComparison.Ordinal);
         Assert.Contains("Come again", job);
     }
 

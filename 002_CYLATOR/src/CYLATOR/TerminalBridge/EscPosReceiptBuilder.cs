@@ -65,6 +65,7 @@ public sealed class EscPosReceiptBuilder
         private readonly int configuredPrintWidthDots;
         private readonly MemoryStream stream = new();
         private int textHeight = 24;
+        private int lineSpacing;
         private int renderedElements;
         private string? pendingLine;
 
@@ -86,7 +87,7 @@ public sealed class EscPosReceiptBuilder
                 // ESC @ resets the printer and ESC M 0 selects font A before any other setting.
                 Bytes(0x1B,0x40,0x1B,0x4D,0);
                 bool compact = string.Equals(receipt.Layout?.Style, "COMPACT", StringComparison.OrdinalIgnoreCase);
-                int lineSpacing = compact ? Math.Min(layout.LineSpacingDots, 26) : layout.LineSpacingDots;
+                lineSpacing = compact ? Math.Min(layout.LineSpacingDots, 26) : layout.LineSpacingDots;
                 // GS P 0 0 keeps default motion units, GS W sets the print area width as low/high
                 // bytes, and ESC 3 sets line spacing in dots. COMPACT caps the spacing at 26.
                 Bytes(0x1D,0x50,0,0,0x1D,0x57,(byte)(layout.PrintableWidthDots & 0xFF),(byte)(layout.PrintableWidthDots >> 8),0x1B,0x33,(byte)lineSpacing);
@@ -103,7 +104,7 @@ public sealed class EscPosReceiptBuilder
                 // ESC d feeds the given number of lines before GS V 0 cuts; the preview mirrors
                 // the same feed.
                 Bytes(0x1B,0x64,feed,0x1D,0x56,0);
-                preview?.Feed(feed);
+                preview?.Feed(feed, lineSpacing);
                 return stream.ToArray();
             }
         }
@@ -434,13 +435,13 @@ public sealed class EscPosReceiptBuilder
             if(pendingLine is null) return;
             // With compact set, a non-empty line advances only by its own text height (24 or 48
             // dots), so it sits tight against a following divider or spacer. An empty line, or any
-            // line without compact, advances by the larger of layout spacing and text height.
-            int height = compact && pendingLine.Length > 0 ? textHeight : Math.Max(layout.LineSpacingDots, textHeight);
+            // line without compact, advances by the larger of the receipt's spacing and text height.
+            int height = compact && pendingLine.Length > 0 ? textHeight : Math.Max(lineSpacing, textHeight);
             if(compact) Bytes(0x1B,0x33,(byte)height);
             Bytes(Encoding.ASCII.GetBytes(pendingLine + "\n"));
             preview?.Line(pendingLine, height);
-            // Restore the layout spacing so later lines keep the normal advance.
-            if(compact) Bytes(0x1B,0x33,(byte)layout.LineSpacingDots);
+            // Restore the receipt's spacing (capped for COMPACT) so later lines keep the normal advance.
+            if(compact) Bytes(0x1B,0x33,(byte)lineSpacing);
             pendingLine = null;
         }
 

@@ -40,9 +40,9 @@ internal sealed class ReceiptHtmlPreview
     }
 
     /// <summary>
-    /// ESC d feeds whole lines at the layout's line spacing.
+    /// ESC d feeds whole lines at the line spacing in force.
     /// </summary>
-    public void Feed(int lines) => FeedDots(lines * layout.LineSpacingDots);
+    public void Feed(int lines, int spacingDots) => FeedDots(lines * spacingDots);
 
     public void FeedDots(int dots) => body.Append($"<div style=\"height:{Mm(dots)}\"></div>\n");
 
