@@ -17,6 +17,7 @@ namespace CYLATOR.WhatsAppService
         private readonly ILogger<WhatsAppProcessWorker> _logger;
         private Process? _nodeProcess;
         private readonly string _logFilePath;
+        private readonly object _logLock = new object();
 
         public WhatsAppProcessWorker(ILogger<WhatsAppProcessWorker> logger)
         {
@@ -38,7 +39,8 @@ namespace CYLATOR.WhatsAppService
             try
             {
                 string logLine = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] [{level}] {message}{Environment.NewLine}";
-                File.AppendAllText(_logFilePath, logLine);
+                // The stdout and stderr handlers run on different threads and share the file.
+                lock (_logLock) File.AppendAllText(_logFilePath, logLine);
             }
             catch { }
         }
@@ -95,6 +97,8 @@ namespace CYLATOR.WhatsAppService
                     startInfo.EnvironmentVariables["PORT"] = "3100";
                     startInfo.EnvironmentVariables["NODE_ENV"] = "production";
 
+                    // The child that exited on its own is released before the next one starts.
+                    _nodeProcess?.Dispose();
                     _nodeProcess = new Process
                     {
                         StartInfo = startInfo,
@@ -154,7 +158,8 @@ namespace CYLATOR.WhatsAppService
                 if (!stoppingToken.IsCancellationRequested)
                 {
                     WriteLog("INFO", "Restarting WhatsApp daemon in 3 seconds...");
-                    await Task.Delay(3000, stoppingToken);
+                    try { await Task.Delay(3000, stoppingToken); }
+                    catch (OperationCanceledException) { break; }
                 }
             }
 
