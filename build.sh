@@ -26,7 +26,9 @@ case "${1:-}" in
         install
         stubs/printers/setup.sh
         dotnet test tests/Bridge.Tests -c Release
-        dotnet test tests/Manager.Tests -c Release
+        # The Manager's tests run its net48 build under Mono; its window needs an X display, and sc.exe
+        # for the service states it shows.
+        PATH="$root/stubs:$PATH" xvfb-run -a dotnet test tests/Manager.Tests -c Release
         node --test tests/whatsapp/
         ;;
     start)

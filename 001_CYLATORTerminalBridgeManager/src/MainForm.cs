@@ -594,6 +594,8 @@ public class MainForm : Form
 
         pnlLogArea.Controls.Add(txtDiagnostics);
         pnlLogArea.Controls.Add(btnClearLogs);
+        // Added last, the button would sit behind the card's title label that it overlaps.
+        btnClearLogs.BringToFront();
 
         // The Fill console is added before the Top action card, so the card docks first and the
         // console takes the remaining height.
@@ -625,6 +627,8 @@ public class MainForm : Form
         };
 
         notifyIcon.DoubleClick += (s, e) => ShowAndRestore();
+        // Removes the icon from the notification area when the form closes, however it closes.
+        FormClosed += (s, e) => notifyIcon.Dispose();
     }
 
     private void ShowAndRestore()
@@ -869,11 +873,14 @@ public class MainForm : Form
                             {
                                 byte[] imageBytes = Convert.FromBase64String(dataUrl.Split(',')[1]);
                                 using (var ms = new MemoryStream(imageBytes))
+                                using (var decoded = Image.FromStream(ms))
                                 {
                                     // Each poll while unpaired loads a new bitmap, so the previous
-                                    // one is disposed before it is replaced.
+                                    // one is disposed before it is replaced. An image read from a
+                                    // stream needs that stream for as long as it lives, so the
+                                    // picture box gets a copy that does not.
                                     picWhatsAppQr.Image?.Dispose();
-                                    picWhatsAppQr.Image = Image.FromStream(ms);
+                                    picWhatsAppQr.Image = new Bitmap(decoded);
                                 }
                             }
                         }
@@ -893,12 +900,12 @@ public class MainForm : Form
     private async Task RestartWhatsAppSessionAsync()
     {
         lblStatusMsg.Text = "Restarting WhatsApp session...";
-        // Falls back to the bridge route only when the request to 3100 throws, and errors from
-        // both are ignored.
-        try { await httpClient.PostAsync("http://127.0.0.1:3100/api/session/restart", null); } 
-        catch { try { await httpClient.PostAsync("http://127.0.0.1:17890/whatsapp/session/restart", null); } catch { } }
+        // Falls back to the bridge route only when the request to 3100 throws.
+        HttpResponseMessage? res = null;
+        try { res = await httpClient.PostAsync("http://127.0.0.1:3100/api/session/restart", null); } 
+        catch { try { res = await httpClient.PostAsync("http://127.0.0.1:17890/whatsapp/session/restart", null); } catch { } }
         await PollWhatsAppStateAsync();
-        lblStatusMsg.Text = "Session restarted.";
+        lblStatusMsg.Text = res?.IsSuccessStatusCode == true ? "Session restarted." : "Session restart failed.";
     }
 
     private async Task LogoutWhatsAppSessionAsync()
@@ -906,10 +913,12 @@ public class MainForm : Form
         // Nothing is sent unless the user confirms.
         if (MessageBox.Show("Unlink your WhatsApp account from this POS terminal?", "Confirm Unlink", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
         {
-            try { await httpClient.PostAsync("http://127.0.0.1:3100/api/session/logout", null); } 
-            catch { try { await httpClient.PostAsync("http://127.0.0.1:17890/whatsapp/session/logout", null); } catch { } }
+            HttpResponseMessage? res = null;
+            try { res = await httpClient.PostAsync("http://127.0.0.1:3100/api/session/logout", null); } 
+            catch { try { res = await httpClient.PostAsync("http://127.0.0.1:17890/whatsapp/session/logout", null); } catch { } }
             await PollWhatsAppStateAsync();
-            MessageBox.Show("WhatsApp session unlinked.", "Unlinked", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            if (res?.IsSuccessStatusCode == true) MessageBox.Show("WhatsApp session unlinked.", "Unlinked", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            else MessageBox.Show("Could not unlink the WhatsApp session. Ensure the WhatsApp service is running.", "Unlink Failed", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
     }
 
@@ -1095,6 +1104,13 @@ public class MainForm : Form
         numPrintWidthDots.Value = Math.Clamp(settings.PrintWidthDots, (int)numPrintWidthDots.Minimum, (int)numPrintWidthDots.Maximum);
         numLineSpacingDots.Value = Math.Clamp(settings.LineSpacingDots, (int)numLineSpacingDots.Minimum, (int)numLineSpacingDots.Maximum);
 
+        // Selecting a preset raises SelectedIndexChanged. For presets 0 to 4,
+        // HandleRollPresetChanged then overwrites the columns and dot width that were set just
+        // above, and sets the preset's engine, which the stored engine below replaces. Only Custom
+        // keeps the stored numbers. The event fires only when the index actually changes, so a
+        // reload that lands on the same preset keeps the loaded values.
+        SelectPresetByValues(settings.LayoutMode ?? "Auto", settings.CharsPerLine, settings.PrintWidthDots);
+
         // Several aliases load into the same entry, but saving writes only the canonical names. A
         // stored "GDI" comes back as "WindowsDriver" after the next save. A null or unrecognised
         // mode selects Auto.
@@ -1110,11 +1126,6 @@ public class MainForm : Form
             case "ESCP": cmbDriverMode.SelectedIndex = 3; break;
             default: cmbDriverMode.SelectedIndex = 0; break;
         }
-        // Selecting a preset raises SelectedIndexChanged. For presets 0 to 4,
-        // HandleRollPresetChanged then overwrites the columns, dot width and engine that were set
-        // just above. Only Custom keeps the stored numbers. The event fires only when the index
-        // actually changes, so a reload that lands on the same preset keeps the loaded values.
-        SelectPresetByValues(settings.LayoutMode ?? "Auto", settings.CharsPerLine, settings.PrintWidthDots);
 
         chkShowLogo.Checked = settings.ShowLogo;
         chkShowBranchName.Checked = settings.ShowBranchName;

@@ -5,7 +5,7 @@ namespace Manager.Tests;
 
 public sealed class ConfigManagerTests : IDisposable
 {
-    private readonly string root = Directory.CreateTempSubdirectory("manager-tests-").FullName;
+    private readonly string root = Path.Combine(Path.GetTempPath(), "manager-tests-" + Guid.NewGuid());
     private string AppDir => Directory.CreateDirectory(Path.Combine(root, "app")).FullName;
     private string DataDir => Directory.CreateDirectory(Path.Combine(root, "data")).FullName;
 
