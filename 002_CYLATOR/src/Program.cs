@@ -557,8 +557,7 @@ static string GetConfiguredPrinter(IConfiguration configuration)
 
     try
     {
-        var settings = new PrinterSettings();
-        return settings.PrinterName?.Trim() ?? "";
+        return new PrinterSettings().PrinterName?.Trim() ?? "";
     }
     catch
     {

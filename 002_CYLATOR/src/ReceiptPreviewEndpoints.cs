@@ -13,7 +13,7 @@ public static class ReceiptPreviewEndpoints
     /// GET renders a built-in sample chosen by scenario, and POST renders the receipt from the
     /// request body. Both go through Preview, so they get the same headers and error handling.
     /// </summary>
-    public static void MapReceiptPreview(this Microsoft.AspNetCore.Builder.WebApplication app)
+    public static void MapReceiptPreview(this WebApplication app)
     {
         // Demonstration Preview with sample data variations depending on scenario
         app.MapGet("/print/receipt/preview", (
@@ -53,7 +53,7 @@ public static class ReceiptPreviewEndpoints
 
         try
         {
-            receipt.ApplyLayoutSettings(context.RequestServices.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>());
+            receipt.ApplyLayoutSettings(context.RequestServices.GetRequiredService<IConfiguration>());
             var builder = new EscPosReceiptBuilder(logger);
             var html = builder.BuildPreview(receipt);
             return Results.Content(html, "text/html", Encoding.UTF8);

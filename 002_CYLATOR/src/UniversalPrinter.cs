@@ -19,7 +19,7 @@ public static class UniversalPrinter
         string layoutMode = "Auto",
         int charsPerLine = 48,
         int printWidthDots = 576,
-        Microsoft.Extensions.Logging.ILogger? logger = null)
+        ILogger? logger = null)
     {
         // The switch below upper-cases the mode, so configured values match case-insensitively.
         // Any unrecognised value, including the "EscPos" returned by auto-detection, lands in the
@@ -110,28 +110,28 @@ public static class UniversalPrinter
             return configuredMode;
         }
 
-        // Despite the variable name, this holds the upper-cased name, so every pattern below must
-        // be upper case. A null name becomes empty and resolves to "EscPos".
-        string nameLower = (printerName ?? "").ToUpperInvariant();
+        // The name is upper-cased, so every pattern below must be upper case. A null name becomes
+        // empty and resolves to "EscPos".
+        string nameUpper = (printerName ?? "").ToUpperInvariant();
 
         // Identify Dot Matrix Printers
-        if (nameLower.Contains("TM-U") || nameLower.Contains("LX-") || nameLower.Contains("LQ-") || 
-            nameLower.Contains("FX-") || nameLower.Contains("DFX-") || nameLower.Contains("SP700") || 
-            nameLower.Contains("DOT MATRIX") || nameLower.Contains("IMPACT") || 
-            nameLower.Contains("OKI") || nameLower.Contains("MICROLINE"))
+        if (nameUpper.Contains("TM-U") || nameUpper.Contains("LX-") || nameUpper.Contains("LQ-") || 
+            nameUpper.Contains("FX-") || nameUpper.Contains("DFX-") || nameUpper.Contains("SP700") || 
+            nameUpper.Contains("DOT MATRIX") || nameUpper.Contains("IMPACT") || 
+            nameUpper.Contains("OKI") || nameUpper.Contains("MICROLINE"))
         {
             return "DotMatrix";
         }
 
         // Identify Modern Inkjet & Laser Printers & Virtual Print to PDF drivers
-        if (nameLower.Contains("LASERJET") || nameLower.Contains("DESKJET") || nameLower.Contains("INKJET") ||
-            nameLower.Contains("INK TANK") || nameLower.Contains("ECOTANK") || nameLower.Contains("L3110") ||
-            nameLower.Contains("L3210") || nameLower.Contains("L3150") || nameLower.Contains("PIXMA") ||
-            nameLower.Contains("CANON") || nameLower.Contains("BROTHER") || nameLower.Contains("OFFICEJET") ||
-            nameLower.Contains("PDF") || nameLower.Contains("XPS") || nameLower.Contains("ONENOTE") ||
-            nameLower.Contains("HP ") || nameLower.Contains("SMART TANK") || nameLower.Contains("EPSON L1") ||
-            nameLower.Contains("EPSON L3") || nameLower.Contains("EPSON L4") || nameLower.Contains("EPSON L5") ||
-            nameLower.Contains("EPSON L6") || nameLower.Contains("EPSON L8") || nameLower.Contains("EPSON ET"))
+        if (nameUpper.Contains("LASERJET") || nameUpper.Contains("DESKJET") || nameUpper.Contains("INKJET") ||
+            nameUpper.Contains("INK TANK") || nameUpper.Contains("ECOTANK") || nameUpper.Contains("L3110") ||
+            nameUpper.Contains("L3210") || nameUpper.Contains("L3150") || nameUpper.Contains("PIXMA") ||
+            nameUpper.Contains("CANON") || nameUpper.Contains("BROTHER") || nameUpper.Contains("OFFICEJET") ||
+            nameUpper.Contains("PDF") || nameUpper.Contains("XPS") || nameUpper.Contains("ONENOTE") ||
+            nameUpper.Contains("HP ") || nameUpper.Contains("SMART TANK") || nameUpper.Contains("EPSON L1") ||
+            nameUpper.Contains("EPSON L3") || nameUpper.Contains("EPSON L4") || nameUpper.Contains("EPSON L5") ||
+            nameUpper.Contains("EPSON L6") || nameUpper.Contains("EPSON L8") || nameUpper.Contains("EPSON ET"))
         {
             return "WindowsDriver";
         }

@@ -18,10 +18,10 @@ public static class WhatsAppEndpoints
         Timeout = TimeSpan.FromSeconds(30)
     };
 
-    public static void MapWhatsAppEndpoints(this Microsoft.AspNetCore.Builder.WebApplication app)
+    public static void MapWhatsAppEndpoints(this WebApplication app)
     {
         // Proxy: GET /whatsapp/status → service /api/status
-        app.MapGet("/whatsapp/status", async (Microsoft.Extensions.Configuration.IConfiguration config) =>
+        app.MapGet("/whatsapp/status", async (IConfiguration config) =>
         {
             var baseUrl = GetWhatsAppServiceUrl(config);
             try
@@ -47,7 +47,7 @@ public static class WhatsAppEndpoints
         });
 
         // Proxy: GET /whatsapp/qr → service /api/qr
-        app.MapGet("/whatsapp/qr", async (Microsoft.Extensions.Configuration.IConfiguration config) =>
+        app.MapGet("/whatsapp/qr", async (IConfiguration config) =>
         {
             var baseUrl = GetWhatsAppServiceUrl(config);
             try
@@ -68,7 +68,7 @@ public static class WhatsAppEndpoints
         });
 
         // Proxy: POST /whatsapp/session/restart → service /api/session/restart
-        app.MapPost("/whatsapp/session/restart", async (Microsoft.Extensions.Configuration.IConfiguration config) =>
+        app.MapPost("/whatsapp/session/restart", async (IConfiguration config) =>
         {
             var baseUrl = GetWhatsAppServiceUrl(config);
             try
@@ -86,7 +86,7 @@ public static class WhatsAppEndpoints
         });
 
         // Proxy: POST /whatsapp/session/logout → service /api/session/logout
-        app.MapPost("/whatsapp/session/logout", async (Microsoft.Extensions.Configuration.IConfiguration config) =>
+        app.MapPost("/whatsapp/session/logout", async (IConfiguration config) =>
         {
             var baseUrl = GetWhatsAppServiceUrl(config);
             try
@@ -106,7 +106,7 @@ public static class WhatsAppEndpoints
         // 2. Send {to, html, paperWidthMm, filename, caption} to the service /api/messages/send-receipt
         app.MapPost("/whatsapp/send-receipt", async (
             WhatsAppReceiptRequest request,
-            Microsoft.Extensions.Configuration.IConfiguration config,
+            IConfiguration config,
             ILogger<EscPosReceiptBuilder> logger) =>
         {
             // Both checks return 400 before any rendering or network call. "to" is checked before
@@ -175,7 +175,7 @@ public static class WhatsAppEndpoints
         });
     }
 
-    private static string GetWhatsAppServiceUrl(Microsoft.Extensions.Configuration.IConfiguration config)
+    private static string GetWhatsAppServiceUrl(IConfiguration config)
     {
         var url = config["WhatsApp:ServiceUrl"];
         if (!string.IsNullOrWhiteSpace(url))

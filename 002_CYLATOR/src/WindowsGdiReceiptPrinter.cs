@@ -23,8 +23,7 @@ public static class WindowsGdiReceiptPrinter
         // printer. A fresh PrinterSettings starts out pointing at that printer.
         if (string.IsNullOrWhiteSpace(printerName) || printerName == "(Windows Default Printer)")
         {
-            var defaultSettings = new PrinterSettings();
-            printerName = defaultSettings.PrinterName;
+            printerName = new PrinterSettings().PrinterName;
         }
 
         try
@@ -275,8 +274,7 @@ public static class WindowsGdiReceiptPrinter
             // Only a positive discount adds a sub-row; zero adds no extra height.
             if (item.DiscountAmount > 0)
             {
-                string dt = $"  (Discount: -{item.DiscountAmount:N2})";
-                g.DrawString(dt, fontSmall, brushMuted, colDescX, y);
+                g.DrawString($"  (Discount: -{item.DiscountAmount:N2})", fontSmall, brushMuted, colDescX, y);
                 y += 14;
             }
 

@@ -20,7 +20,6 @@ namespace BackendAPI.Services
         /// </summary>
         public byte[] Build(ReceiptModel r)
         {
-            var sb = new StringBuilder();
             var bytes = new List<byte>();
 
             // Resets the printer before any output, so no setting from an earlier job carries into
@@ -163,8 +162,7 @@ namespace BackendAPI.Services
             {
                 // ASCII encoding turns any non-ASCII character into '?', so accented names print
                 // as '?'. Every line ends in CR LF.
-                var b = Encoding.ASCII.GetBytes(text + "\r\n");
-                bytes.AddRange(b);
+                bytes.AddRange(Encoding.ASCII.GetBytes(text + "\r\n"));
             }
 
             string Center(string text)

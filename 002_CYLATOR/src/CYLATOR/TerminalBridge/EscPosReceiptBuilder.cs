@@ -331,8 +331,8 @@ public sealed class EscPosReceiptBuilder
             // For example, 2.500 as "quantity" gives "2.5", and as "money" the currency prefix
             // plus "2.50". Without a format, up to 28 decimals are kept and trailing zeros are
             // dropped. Separators come from layout.Culture.
-            string invariant = format switch { "decimal" or "money" => "0.00", "quantity" => "0.###", _ => "0.############################" };
-            return (format == "money" ? layout.CurrencyPrefix : "") + decimalValue.ToString(invariant, layout.Culture);
+            string numberFormat = format switch { "decimal" or "money" => "0.00", "quantity" => "0.###", _ => "0.############################" };
+            return (format == "money" ? layout.CurrencyPrefix : "") + decimalValue.ToString(numberFormat, layout.Culture);
         }
 
         private void Style(JsonElement element)
