@@ -209,9 +209,9 @@ public class MainForm : Form
         // Logo Area
         Panel pnlLogo = new Panel { Dock = DockStyle.Top, Height = 84, BackColor = ColorDark, Padding = new Padding(20, 18, 16, 12) };
         Label lblLogoText = new Label { Text = "CYLATOR", Font = new Font("Segoe UI", 16F, FontStyle.Bold), ForeColor = Color.White, AutoSize = true, Location = new Point(18, 14) };
-        Label lblLogoDot = new Label { Text = "TERMINAL BRIDGE", Font = new Font("Segoe UI", 7.5F, FontStyle.Bold), ForeColor = ColorAccent, AutoSize = true, Location = new Point(20, 48) };
+        Label lblLogoTagline = new Label { Text = "TERMINAL BRIDGE", Font = new Font("Segoe UI", 7.5F, FontStyle.Bold), ForeColor = ColorAccent, AutoSize = true, Location = new Point(20, 48) };
         pnlLogo.Controls.Add(lblLogoText);
-        pnlLogo.Controls.Add(lblLogoDot);
+        pnlLogo.Controls.Add(lblLogoTagline);
 
         // Nav Buttons Table
         Panel pnlNav = new Panel { Dock = DockStyle.Fill, BackColor = ColorDark, Padding = new Padding(12, 10, 12, 10) };
@@ -1140,8 +1140,8 @@ public class MainForm : Form
 
         // Items.IndexOf compares strings exactly, so a lowercase "summary" is not found and
         // SUMMARY is shown instead.
-        int dIdx = cmbDiscount.Items.IndexOf(settings.DiscountDisplay);
-        cmbDiscount.SelectedIndex = dIdx >= 0 ? dIdx : 0;
+        int discountIndex = cmbDiscount.Items.IndexOf(settings.DiscountDisplay);
+        cmbDiscount.SelectedIndex = discountIndex >= 0 ? discountIndex : 0;
         txtFooter.Text = settings.FooterText;
 
         txtRecoveryKey.Text = settings.RegistrationKey;
@@ -1269,16 +1269,16 @@ public class MainForm : Form
         try
         {
             var res = await httpClient.GetAsync("http://127.0.0.1:17890/health");
-            string h = await res.Content.ReadAsStringAsync();
-            txtDiagnostics.AppendText($"[17890 Bridge] HTTP {(int)res.StatusCode}: {h}\n");
+            string body = await res.Content.ReadAsStringAsync();
+            txtDiagnostics.AppendText($"[17890 Bridge] HTTP {(int)res.StatusCode}: {body}\n");
         }
         catch (Exception ex) { txtDiagnostics.AppendText($"[17890 Bridge] Failed: {ex.Message}\n"); }
 
         try
         {
             var res = await httpClient.GetAsync("http://127.0.0.1:3100/health");
-            string w = await res.Content.ReadAsStringAsync();
-            txtDiagnostics.AppendText($"[3100 WhatsApp] HTTP {(int)res.StatusCode}: {w}\n");
+            string body = await res.Content.ReadAsStringAsync();
+            txtDiagnostics.AppendText($"[3100 WhatsApp] HTTP {(int)res.StatusCode}: {body}\n");
         }
         catch (Exception ex) { txtDiagnostics.AppendText($"[3100 WhatsApp] Failed: {ex.Message}\n"); }
     }
