@@ -198,11 +198,11 @@ namespace CYLATOR.WhatsAppService
             string baseDir = AppContext.BaseDirectory;
 
             // Prefer the whatsapp-service subfolder, otherwise look for src\server.js in the base directory
-            string whatsappSrvDir = Path.Combine(baseDir, "whatsapp-service", "src", "server.js");
-            string localSrv = Path.Combine(baseDir, "src", "server.js");
-            bool usingWa = File.Exists(whatsappSrvDir);
+            string whatsappScript = Path.Combine(baseDir, "whatsapp-service", "src", "server.js");
+            string localScript = Path.Combine(baseDir, "src", "server.js");
+            bool usingWa = File.Exists(whatsappScript);
 
-            string scriptPath = usingWa ? whatsappSrvDir : localSrv;
+            string scriptPath = usingWa ? whatsappScript : localScript;
             string workingDir = usingWa ? Path.Combine(baseDir, "whatsapp-service") : baseDir;
 
             // Auto-discover node.exe in bundle paths
